@@ -55,7 +55,7 @@ internal class App:Form{
  /// Creates a .lnk through the WScript.Shell COM object, always pointing at the installed launcher.
  /// </summary>
  static void Shortcut(string file){
-  dynamic shell=Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell"));
+  dynamic shell=Activator.CreateInstance(Type.GetType("WScript.Shell")??Type.GetTypeFromProgID("WScript.Shell"));
   dynamic link=shell.CreateShortcut(file);
   link.TargetPath=launcher;
   link.WorkingDirectory=folder;
