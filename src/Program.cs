@@ -111,7 +111,7 @@ internal class App:Form{
  /// ready, or run the update. Any failure resets the button so the user can try again.
  /// </summary>
  async void Go(){
-  try{if(setup){Install();Process.Start(launcher,test?"--verify-install":"");Close();return;}if(ready){var si=new ProcessStartInfo(Patch.Game){WorkingDirectory=Patch.Home,UseShellExecute=false};if(test)si.Arguments="--alderchime-mute --bellwold-qa Oak"+new Random().Next(10000,99999)+" 7831 female -screen-fullscreen 0 -screen-width 1152 -screen-height 680 -logFile \""+Path.Combine(Patch.Home,"launcher-test.log")+"\"";var worker=Process.Start(si);if(test)File.WriteAllText(Path.Combine(Patch.Home,"launcher-test.pid"),worker.Id.ToString());Close();return;}
+  try{if(setup){Install();Process.Start(launcher,test?"--verify-install":"");Close();return;}if(ready){var si=new ProcessStartInfo(Patch.Game){WorkingDirectory=Patch.Home,UseShellExecute=false};if(test)si.Arguments="--alderchime-mute --bellwold-qa Oak"+new Random().Next(10000,99999)+" 7831 female -screen-fullscreen 0 -screen-width 1152 -screen-height 680 -logFile \""+Path.Combine(Patch.Home,"launcher-test.log")+"\"";var game=Process.Start(si);if(test)File.WriteAllText(Path.Combine(Patch.Home,"launcher-test.pid"),game.Id.ToString());Close();return;}
   // Patch.Run blocks on network and disk, so it runs on the thread pool while this handler awaits
   // it.
   busy=true;action.Enabled=false;action.Text="Updating…";await Task.Run(()=>Update());
