@@ -114,13 +114,13 @@ internal class App:Form{
   try{if(setup){Install();Process.Start(launcher,test?"--verify-install":"");Close();return;}if(ready){var si=new ProcessStartInfo(Patch.Game){WorkingDirectory=Patch.Home,UseShellExecute=false};if(test)si.Arguments="--alderchime-mute --bellwold-qa Oak"+new Random().Next(10000,99999)+" 7831 female -screen-fullscreen 0 -screen-width 1152 -screen-height 680 -logFile \""+Path.Combine(Patch.Home,"launcher-test.log")+"\"";var game=Process.Start(si);if(test)File.WriteAllText(Path.Combine(Patch.Home,"launcher-test.pid"),game.Id.ToString());Close();return;}
   // Patch.Run blocks on network and disk, so it runs on the thread pool while this handler awaits
   // it.
-  busy=true;action.Enabled=false;action.Text="Updating…";await Task.Run(()=>Update());
+  busy=true;action.Enabled=false;action.Text="Updating…";await Task.Run(()=>UpdateGame());
   ready=true;status.Text="Ready to play   •   Online realm\nauth.realm.example";progress.Value=100;action.Enabled=true;action.Text="Play";busy=false;
   // In test mode the finished update goes straight on to launching the game.
   if(test)action.PerformClick();
   }catch(Exception ex){busy=false;ready=false;status.Text=ex.Message;action.Text=setup?"Install":"Retry";action.Enabled=true;if(test){File.WriteAllText(Path.Combine(folder,"test-error.log"),ex.Message);Close();}}
  }
- new void Update(){
+ void UpdateGame(){
   // Progress reports come from the worker thread, so BeginInvoke posts them to the UI thread
   // without waiting.
   Patch.Run((message,percent)=>BeginInvoke(new Action(() =>{status.Text=message;progress.Value=percent;})));
