@@ -44,7 +44,6 @@ internal class App:Form{
  static readonly string menu=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs),"AlderChime.lnk");
  static readonly string desktop=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),"AlderChime.lnk");
  static bool setup;
- static string[] args;
  /// <summary>
  /// Set by --verify-install. In this mode the steps run unattended and results or errors are
  /// written to files.
@@ -127,10 +126,10 @@ internal class App:Form{
  }
 
  [STAThread]
- static void Main(string[] values){
+ static void Main(string[] args){
   // Setup mode is any copy not running from the installed launcher path. Case is ignored because
   // Windows paths are case-insensitive.
-  args=values;test=Array.IndexOf(args,"--verify-install")>=0;setup=!string.Equals(Application.ExecutablePath,launcher,StringComparison.OrdinalIgnoreCase);
+  test=Array.IndexOf(args,"--verify-install")>=0;setup=!string.Equals(Application.ExecutablePath,launcher,StringComparison.OrdinalIgnoreCase);
   Application.EnableVisualStyles();
   try{
   // Setup and launcher use different mutex names, so setup can start the launcher before setup
