@@ -81,9 +81,9 @@ internal class App:Form{
   File.Move(launcher,Path.Combine(Path.GetTempPath(),"AlderChime-removed-"+Guid.NewGuid()+".tmp"));
   if(Directory.GetFileSystemEntries(folder).Length==0)Directory.Delete(folder);
  }
- Label Caption(string text,int x,int y,int w,int height,int size,Color color){
+ Label Caption(string text,int x,int y,int width,int height,int size,Color color){
   var label=new Label{Text=text,ForeColor=color,Font=new Font("Segoe UI",size),BackColor=Color.Transparent};
-  label.SetBounds(x,y,w,height);Controls.Add(label);return label;
+  label.SetBounds(x,y,width,height);Controls.Add(label);return label;
  }
  App(){
   Text=setup?"AlderChime Setup":"AlderChime Launcher";FormBorderStyle=FormBorderStyle.FixedSingle;MaximizeBox=false;StartPosition=FormStartPosition.CenterScreen;
